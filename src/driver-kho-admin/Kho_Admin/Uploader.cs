@@ -406,7 +406,7 @@ namespace KhoChrome
 
         // -- thông tin driver gửi kèm lên kho --------------------------------------------
 
-        private static Dictionary<string, List<DeviceInfo>> LoadSignedDrivers()
+        internal static Dictionary<string, List<DeviceInfo>> LoadSignedDrivers()
         {
             Dictionary<string, LiveDevice> liveByInstance =
                 new Dictionary<string, LiveDevice>(StringComparer.OrdinalIgnoreCase);
