@@ -109,9 +109,10 @@ function merge_existing($id, $info)
     $known = hardware_ids($stored);
     $added = 0;
     foreach ($info['devices'] ?? [] as $device) {
-        if (array_diff_key(hardware_ids(['devices' => [$device]]), $known)) {
+        $ids = hardware_ids(['devices' => [$device]]);
+        if (array_diff_key($ids, $known)) {
             $stored['devices'][] = $device;
-            $known += hardware_ids(['devices' => [$device]]);
+            $known += $ids;
             $added++;
         }
     }
