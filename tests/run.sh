@@ -7,8 +7,8 @@ run=$(mktemp -d)
 port=${KHO_PORT:-18765}
 export KHO_SAMPLE_MACHINE=$PWD/stubs/windows/sample-machine
 export PATH=$PWD/stubs/windows/pnputil/bin/Debug/net48:$PATH
-export KHO_SERVER=http://127.0.0.1:$port KHO_TOKEN=$(cat stubs/kho-server/token.txt)
-KHO_SERVER_DATA=$run/server php -d upload_max_filesize=64M -d post_max_size=64M \
+export KHO_SERVER=http://127.0.0.1:$port KHO_TOKEN=$(cat stubs/kho-server/token.txt) KHO_SERVER_DATA=$run/server
+php -d upload_max_filesize=64M -d post_max_size=64M \
   -S 127.0.0.1:$port -t stubs/kho-server > "$run/server.log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT

@@ -50,13 +50,25 @@ namespace KhoDriver.Tests
             Harness.Login("vip");
             string root = Harness.NewFolder();
             Harness.WriteInf(root, "%Gpu%=Gpu.inst,PCI\\VEN_1002&DEV_73BF");
-            byte[] noise = new byte[5 * 1024 * 1024];
+            byte[] noise = new byte[17 * 1024 * 1024];
             new Random().NextBytes(noise);
             File.WriteAllBytes(Path.Combine(root, "gpu.bin"), noise);
 
-            string log = SendFolder(root);
-            Assert.Contains("Gửi theo đoạn", log);
-            Assert.Contains("Gói mới: 1.", log);
+            // After the first chunk an earlier upload of the same package has got further on the server.
+            StringBuilder log = new StringBuilder();
+            Uploader.SendAll(Harness.Server, Harness.Token, PackageList.LoadFromInfFolder(root), line =>
+            {
+                if (line.StartsWith("  Đã gửi ") && log.ToString().IndexOf("  Đã gửi ") < 0)
+                {
+                    byte[] zip = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "kho-driver-gui", Path.GetFileName(root) + ".7z"));
+                    string part = Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("KHO_SERVER_DATA"), "chunks"), "*.part")[0];
+                    using (FileStream stream = new FileStream(part, FileMode.Append))
+                        stream.Write(zip, 8 * 1024 * 1024, zip.Length - 8 * 1024 * 1024 - 1024);
+                }
+                log.AppendLine(line);
+            }, () => false);
+            Assert.Contains("Gửi theo đoạn", log.ToString());
+            Assert.Contains("Gói mới: 1.", log.ToString());
             Assert.Contains("Đã có sẵn: 1", SendFolder(root));
         }
 

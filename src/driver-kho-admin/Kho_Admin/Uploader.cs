@@ -311,7 +311,11 @@ namespace KhoChrome
                     if (response.IndexOf("\"ok\":true", StringComparison.OrdinalIgnoreCase) < 0) return response;
                     offset += read;
                     long serverAt = JsonLong(response, "received", offset);
-                    if (serverAt > offset) offset = serverAt;
+                    if (serverAt > offset)
+                    {
+                        offset = serverAt;
+                        fs.Position = offset;
+                    }
                     log("  Đã gửi " + Percent(offset, total) + "% · " + FormatSize(offset) + "/" + FormatSize(total));
                 }
             }
