@@ -9,11 +9,11 @@ namespace KhoDriver.Tests
 {
     public class SendTests
     {
-        static string SendFolder(string root)
+        static string SendFolder(string root, Action<string> onLine = null)
         {
             StringBuilder log = new StringBuilder();
             Uploader.SendAll(Harness.Server, Harness.Token, PackageList.LoadFromInfFolder(root),
-                line => log.AppendLine(line), () => false);
+                line => { onLine?.Invoke(line); log.AppendLine(line); }, () => false);
             return log.ToString();
         }
 
@@ -55,20 +55,18 @@ namespace KhoDriver.Tests
             File.WriteAllBytes(Path.Combine(root, "gpu.bin"), noise);
 
             // After the first chunk an earlier upload of the same package has got further on the server.
-            StringBuilder log = new StringBuilder();
-            Uploader.SendAll(Harness.Server, Harness.Token, PackageList.LoadFromInfFolder(root), line =>
+            bool appended = false;
+            string log = SendFolder(root, line =>
             {
-                if (line.StartsWith("  Đã gửi ") && log.ToString().IndexOf("  Đã gửi ") < 0)
-                {
-                    byte[] zip = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "kho-driver-gui", Path.GetFileName(root) + ".7z"));
-                    string part = Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("KHO_SERVER_DATA"), "chunks"), "*.part")[0];
-                    using (FileStream stream = new FileStream(part, FileMode.Append))
-                        stream.Write(zip, 8 * 1024 * 1024, zip.Length - 8 * 1024 * 1024 - 1024);
-                }
-                log.AppendLine(line);
-            }, () => false);
-            Assert.Contains("Gửi theo đoạn", log.ToString());
-            Assert.Contains("Gói mới: 1.", log.ToString());
+                if (appended || !line.StartsWith("  Đã gửi ")) return;
+                byte[] zip = File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "kho-driver-gui", Path.GetFileName(root) + ".7z"));
+                string part = Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("KHO_SERVER_DATA"), "chunks"), "*.part")[0];
+                using (FileStream stream = new FileStream(part, FileMode.Append))
+                    stream.Write(zip, 8 * 1024 * 1024, zip.Length - 8 * 1024 * 1024 - 1024);
+                appended = true;
+            });
+            Assert.Contains("Gửi theo đoạn", log);
+            Assert.Contains("Gói mới: 1.", log);
             Assert.Contains("Đã có sẵn: 1", SendFolder(root));
         }
 
