@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace KhoChrome
 {
     /// <summary>Desktop tool: install list → upload to VIP server private storage.</summary>
-    public sealed class UploadForm : System.Windows.Forms.Form
+    public sealed class UploadForm : Form
     {
         readonly string _defaultServer;
         readonly string _machineToken;
@@ -30,8 +30,8 @@ namespace KhoChrome
         readonly ThemeButton folderButton;
         readonly ThemeButton rescanButton;
         readonly Label listCaption;
-        readonly System.ComponentModel.BackgroundWorker loadWorker;
-        readonly System.ComponentModel.BackgroundWorker sendWorker;
+        readonly BackgroundWorker loadWorker;
+        readonly BackgroundWorker sendWorker;
         readonly List<DriverPackage> allPackages = new List<DriverPackage>();
         string folderRoot = "";
         bool listFromFolder;
@@ -254,13 +254,13 @@ namespace KhoChrome
             UiTheme.StyleLog(logBox);
             logLayout.Controls.Add(logBox, 0, 1);
 
-            loadWorker = new System.ComponentModel.BackgroundWorker();
+            loadWorker = new BackgroundWorker();
             loadWorker.WorkerReportsProgress = true;
             loadWorker.DoWork += OnLoad;
             loadWorker.ProgressChanged += (s, e) => Log((string)e.UserState);
             loadWorker.RunWorkerCompleted += OnLoaded;
 
-            sendWorker = new System.ComponentModel.BackgroundWorker();
+            sendWorker = new BackgroundWorker();
             sendWorker.WorkerReportsProgress = true;
             sendWorker.DoWork += OnWork;
             sendWorker.ProgressChanged += (s, e) => Log((string)e.UserState);
@@ -503,9 +503,9 @@ namespace KhoChrome
             return true;
         }
 
-        void OnLoad(object sender, System.ComponentModel.DoWorkEventArgs e)
+        void OnLoad(object sender, DoWorkEventArgs e)
         {
-            var worker = (System.ComponentModel.BackgroundWorker)sender;
+            var worker = (BackgroundWorker)sender;
             worker.ReportProgress(0, "Đang đọc tên phần cứng như Windows (Device Manager)...");
             Dictionary<string, List<string>> hardware = PackageList.LoadUsedInfDevices();
             worker.ReportProgress(0, "Đang lọc gói nên thu vào kho (" + hardware.Count + " INF đang dùng)...");
@@ -561,7 +561,7 @@ namespace KhoChrome
             return string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCultureIgnoreCase);
         }
 
-        void OnLoaded(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        void OnLoaded(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {
@@ -789,9 +789,9 @@ namespace KhoChrome
             sendWorker.RunWorkerAsync(new object[] { server, selected });
         }
 
-        void OnWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        void OnWork(object sender, DoWorkEventArgs e)
         {
-            var source = (System.ComponentModel.BackgroundWorker)sender;
+            var source = (BackgroundWorker)sender;
             object[] args = (object[])e.Argument;
             Uploader.SendAll(
                 (string)args[0],
