@@ -637,7 +637,7 @@ namespace KhoChrome
             {
                 return;
             }
-            int checked_ = 0;
+            int checkedCount = 0;
             int withId = 0;
             int generic = 0;
             foreach (DriverPackage package in allPackages)
@@ -652,10 +652,10 @@ namespace KhoChrome
                 }
                 if (package.Selected)
                 {
-                    checked_++;
+                    checkedCount++;
                 }
             }
-            countLabel.Text = "Đã chọn: " + checked_;
+            countLabel.Text = "Đã chọn: " + checkedCount;
             if (listFromFolder)
             {
                 if (allPackages.Count > 0)
@@ -679,7 +679,7 @@ namespace KhoChrome
             }
             hint.ForeColor = UiTheme.BrandDeep;
             RefreshAuthHint();
-            bool can = checked_ > 0;
+            bool can = checkedCount > 0;
             sendButton.Enabled = can && listBox.Enabled;
             UiTheme.SetPrimaryState(sendButton, "\uE898", "Gửi lên Server", can);
         }
