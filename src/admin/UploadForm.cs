@@ -256,13 +256,13 @@ namespace KhoChrome
 
             loadWorker = new BackgroundWorker();
             loadWorker.WorkerReportsProgress = true;
-            loadWorker.DoWork += OnLoad;
+            loadWorker.DoWork += OnLoadPackages;
             loadWorker.ProgressChanged += (s, e) => Log((string)e.UserState);
-            loadWorker.RunWorkerCompleted += OnLoaded;
+            loadWorker.RunWorkerCompleted += OnPackagesLoaded;
 
             sendWorker = new BackgroundWorker();
             sendWorker.WorkerReportsProgress = true;
-            sendWorker.DoWork += OnWork;
+            sendWorker.DoWork += OnSendPackages;
             sendWorker.ProgressChanged += (s, e) => Log((string)e.UserState);
             sendWorker.RunWorkerCompleted += (s, e) =>
             {
@@ -503,7 +503,7 @@ namespace KhoChrome
             return true;
         }
 
-        void OnLoad(object sender, DoWorkEventArgs e)
+        void OnLoadPackages(object sender, DoWorkEventArgs e)
         {
             var worker = (BackgroundWorker)sender;
             worker.ReportProgress(0, "Đang đọc tên phần cứng như Windows (Device Manager)...");
@@ -561,7 +561,7 @@ namespace KhoChrome
             return string.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCultureIgnoreCase);
         }
 
-        void OnLoaded(object sender, RunWorkerCompletedEventArgs e)
+        void OnPackagesLoaded(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {
@@ -789,7 +789,7 @@ namespace KhoChrome
             sendWorker.RunWorkerAsync(new object[] { server, selected });
         }
 
-        void OnWork(object sender, DoWorkEventArgs e)
+        void OnSendPackages(object sender, DoWorkEventArgs e)
         {
             var source = (BackgroundWorker)sender;
             object[] args = (object[])e.Argument;
