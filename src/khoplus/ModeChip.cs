@@ -116,7 +116,7 @@ namespace KhoChrome
                 fill = UiTheme.PanelDeep;
                 line = UiTheme.LineSoft;
                 labelFg = UiTheme.Ink;
-                glyphBg = Color.FromArgb(100, 116, 139);
+                glyphBg = UiTheme.Muted;
             }
 
             Rectangle r = new Rectangle(0, 0, Math.Max(2, Width - 1), Math.Max(2, Height - 1));
